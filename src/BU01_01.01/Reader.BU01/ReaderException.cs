@@ -1,0 +1,11 @@
+using System;
+
+namespace Reader.BU01
+{
+	class ReaderException : Exception
+	{
+		public ReaderException(string message) : base(message)
+		{
+		}
+	}
+}
