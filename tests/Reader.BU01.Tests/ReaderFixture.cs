@@ -30,6 +30,8 @@ namespace Reader.BU01.Tests
 		{
 			socat.Kill();
 			socat.WaitForExit();
+			File.Delete(ReaderEnd);
+			File.Delete(DeviceEnd);
 		}
 	}
 
