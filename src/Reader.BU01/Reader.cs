@@ -151,7 +151,7 @@ namespace Reader.BU01
 				int result = parser.Parse(b);
 				if (result <= 0)
 				{
-					queue.Enqueue(parser.Reply);
+					if (result == 0) queue.Enqueue(parser.Reply);
 					parser.Reset();
 				}
 			}
@@ -181,6 +181,7 @@ namespace Reader.BU01
 			}
 			try
 			{
+				queue.Clear();
 				sp.Write(bytes, 0, bytes.Length);
 				Console.WriteLine("==> " + bytes.ToHex(""));	// for debugging
 
@@ -212,6 +213,7 @@ namespace Reader.BU01
 			}
 			try
 			{
+				queue.Clear();
 				sp.Write(bytes, 0, bytes.Length);
 				Console.WriteLine("==> " + bytes.ToHex(""));	// for debugging
 
@@ -391,6 +393,7 @@ namespace Reader.BU01
 			{
 				byte[] bytes = ToCommand(CmdReadEpc);
 				parser = new Parser();	// clear parser
+				queue.Clear();
 				sp.Write(bytes, 0, bytes.Length);
 				Console.WriteLine("==> " + bytes.ToHex(""));	// for debugging
 

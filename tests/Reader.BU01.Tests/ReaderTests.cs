@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -194,15 +195,26 @@ namespace Reader.BU01.Tests
 		public async Task NoAnswerTimesOutAndASecondCallMeanwhileIsBusy()
 		{
 			using (var ports = new PortPair())
+			using (var device = new SerialPort(ports.DeviceEnd) { ReadTimeout = 2000 })
 			{
 				var silent = ReaderFactory.Create();
 				silent.Open(ports.ReaderEnd);
+				device.Open();
 				var watch = Stopwatch.StartNew();
 				var first = Task.Run(() => silent.GetVersion());
 				Thread.Sleep(500);
 				Assert.Equal("Busy", Fails(() => silent.GetBattery()));
 				Assert.Equal("Time is out", (await Assert.ThrowsAnyAsync<Exception>(() => first)).Message);
 				Assert.InRange(watch.ElapsedMilliseconds, 1900, 4000);
+
+				// the late version reply is dropped; a frame with a bad CRC is skipped, and the good one after it is the answer
+				device.Write("BB01030009425530312056302E397E6BE7".ToHex(), 0, 17);
+				Thread.Sleep(300);
+				device.DiscardInBuffer();
+				var battery = Task.Run(() => silent.GetBattery());
+				for (int i = 0; i < 8; i++) device.ReadByte();
+				device.Write("BB01E20001327E0000BB01E20001327EFFA1".ToHex(), 0, 18);
+				Assert.Equal(50, await battery);
 				silent.Close();
 			}
 		}
