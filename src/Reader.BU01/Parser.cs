@@ -20,7 +20,7 @@ namespace Reader.BU01
 
 			if (buffer[0] != 0xBB) return -1; // no header
 			if (buffer[buffer.Count - 3] != 0x7E) return -2; // no end
-			if (((buffer[buffer.Count - 2] << 8) | buffer[buffer.Count-1]) != Crc32.Calc(buffer, 1, buffer.Count - 3)) return -3; // crc failed
+			if (((buffer[buffer.Count - 2] << 8) | buffer[buffer.Count-1]) != Crc16.Calc(buffer, 1, buffer.Count - 3)) return -3; // crc failed
 
 			success = true;
 			return 0;

@@ -248,7 +248,7 @@ namespace Reader.BU01
 			bytes.AddRange(ToShort((UInt16)dataLength)());
 			foreach (var data in datas) bytes.AddRange(data());
 			bytes.Add(0x7E);	// frame end
-			bytes.AddRange(ToShort(Crc32.Calc(bytes, 1, bytes.Count - 1))());
+			bytes.AddRange(ToShort(Crc16.Calc(bytes, 1, bytes.Count - 1))());
 
 			return bytes.ToArray();
 		}

@@ -28,7 +28,7 @@ namespace ReaderDevice
 			var epcBank = new byte[4 + epc.Length];
 			epcBank[2] = (byte)(epc.Length / 2 << 3);	// PC: EPC length in words << 11
 			epc.CopyTo(epcBank, 4);
-			ushort crc = (ushort)~Crc32.Calc(epcBank, 2, epcBank.Length - 2);
+			ushort crc = (ushort)~Crc16.Calc(epcBank, 2, epcBank.Length - 2);
 			epcBank[0] = (byte)(crc >> 8);
 			epcBank[1] = (byte)crc;
 			byte[] tid = { 0xE2, 0x00, 0x34, 0x12, 0x01, 0x6E, 0xFE, 0x00, 0x00, 0x00, 0x00, (byte)(index + 1) };
@@ -133,7 +133,7 @@ namespace ReaderDevice
 			byte[] data = frame.Skip(5).Take(frame.Length - 8).ToArray();
 			try
 			{
-				if (frame[frame.Length - 3] != 0x7E || (frame[frame.Length - 2] << 8 | frame[frame.Length - 1]) != Crc32.Calc(frame, 1, frame.Length - 3))
+				if (frame[frame.Length - 3] != 0x7E || (frame[frame.Length - 2] << 8 | frame[frame.Length - 1]) != Crc16.Calc(frame, 1, frame.Length - 3))
 				{
 					throw new Refusal(0xFF);
 				}
@@ -157,7 +157,7 @@ namespace ReaderDevice
 			var bytes = new List<byte> { 0xBB, type, command, (byte)(data.Length >> 8), (byte)data.Length };
 			bytes.AddRange(data);
 			bytes.Add(0x7E);
-			ushort crc = Crc32.Calc(bytes, 1, bytes.Count - 1);
+			ushort crc = Crc16.Calc(bytes, 1, bytes.Count - 1);
 			bytes.Add((byte)(crc >> 8));
 			bytes.Add((byte)crc);
 			port.Write(bytes.ToArray(), 0, bytes.Count);

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 
 namespace Reader.BU01
 {
-	static class Crc32
+	static class Crc16
 	{
 		public static UInt16 Calc(IList<byte> bytes, int offset, int length)
 		{
 			UInt16 result = 0xFFFF;
-			UInt16 winner = 0x1021;
+			UInt16 polynomial = 0x1021;
 			for (int i = 0; i < length; i++)
 			{
 				byte b = bytes[offset + i];
@@ -17,7 +17,7 @@ namespace Reader.BU01
 				{
 					if ((result & 0x8000) != 0)
 					{
-						result = (UInt16)((result << 1) ^ winner);
+						result = (UInt16)((result << 1) ^ polynomial);
 					}
 					else
 					{
