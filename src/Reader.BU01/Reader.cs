@@ -114,7 +114,6 @@ namespace Reader.BU01
 		#endregion
 
 		private delegate byte[] Data();
-		private delegate TResult Func<in T1, out TResult>(T1 t1);
 		/// <summary>
 		/// 
 		/// </summary>
